@@ -179,6 +179,152 @@ namespace BlessedIdols
         private static string Number(float value) => value.ToString("0.##", CultureInfo.InvariantCulture);
     }
 
+    // Refinements at the forge: the stages, the attempt under way and what it leaves on the item.
+    internal static class Refinement
+    {
+        /// <summary>
+        /// Set only from DoCrafting's prefix to its finalizer.
+        /// </summary>
+        internal static Attempt Current;
+        // An upgrade at another station, kept until the game re-adds its item.
+        internal static ItemDrop.ItemData Upgrading;
+        internal static string UpgradingPrefab;
+
+        // The end of the last stage.
+        internal static int Limit => Plugin.StageGrades.Take(Plugin.Stages.Value).Sum(grades => grades.Value);
+
+        internal static bool AtLimit(ItemDrop.ItemData item) => GradeOf(item) >= Limit;
+
+        // Levels above the maximum quality from earlier refining count as grades at the forge.
+        internal static int GradeOf(ItemDrop.ItemData item) => Grade.Of(item) + Grade.OldLevels(item);
+
+        internal static int BaseQuality(ItemDrop.ItemData item) => item.m_quality - Grade.OldLevels(item);
+
+        // The idol is the resource that carries an upgrade chance.
+        internal static ItemDrop.ItemData.SharedData IdolOf(Recipe recipe)
+            => recipe.m_resources.Select(resource => resource.m_itemData.m_shared).FirstOrDefault(shared => shared.m_upgradeChance > 0);
+
+        // The stage that the grade after from falls in, its chance, and the grade a failure
+        // there leaves: the end of the last stage completed at from, with checkpoints.
+        private static void StageAfter(int from, out int stage, out int chance, out int fallback)
+        {
+            stage = chance = fallback = 0;
+            int end = 0;
+            for (int s = 0; s < Plugin.Stages.Value; s++)
+            {
+                end += Plugin.StageGrades[s].Value;
+                if (end > from)
+                {
+                    stage = s + 1;
+                    chance = Plugin.StageChances[s].Value;
+                    return;
+                }
+                if (Plugin.Checkpoints.Value) fallback = end;
+            }
+        }
+
+        internal static void Begin(Recipe recipe, ItemDrop.ItemData item, ItemDrop.ItemData.SharedData idol)
+        {
+            int from = GradeOf(item);
+            StageAfter(from, out _, out int chance, out int fallback);
+            Current = new Attempt
+            {
+                Prefab = recipe.m_item.gameObject.name,
+                Original = item,
+                Quality = BaseQuality(item),
+                From = from,
+                Fallback = fallback,
+                Chance = chance,
+                Faces = !Plugin.TrueRandom.Value ? 0 : chance % 10 == 0 ? 10 : 100,
+                Idol = idol,
+                IdolChance = idol.m_upgradeChance,
+                IdolBreak = idol.m_upgradeBreakChance
+            };
+            // Whichever roll decides, it is at the stage's chance, and a failure never breaks the
+            // item. End puts the idol back.
+            idol.m_upgradeChance = chance / 100f;
+            idol.m_upgradeBreakChance = 0;
+        }
+
+        // The chance the game then rolls against: certain on a success, none on a failure.
+        internal static float RollDie(Attempt attempt, System.Random random)
+        {
+            attempt.Face = random.Next(1, attempt.Faces + 1);
+            // At 70% on ten faces, 1 to 7 succeed.
+            return attempt.Face <= attempt.Chance * attempt.Faces / 100 ? 1f : 0f;
+        }
+
+        internal static void Rolled(float chance)
+        {
+            if (Current != null) Current.Rolled = true;
+        }
+
+        // The item that a rolled attempt re-adds is its success.
+        private static bool Readds(string name) => Current != null && Current.Rolled && name == Current.Prefab;
+
+        internal static void Readding(string name, ref int quality, ref long crafterID, ref string crafterName)
+        {
+            if (!Readds(name)) return;
+            quality = Current.Quality;
+            crafterID = Current.Original.m_crafterID;
+            crafterName = Current.Original.m_crafterName;
+        }
+
+        internal static void Readded(string name, ItemDrop.ItemData item)
+        {
+            if (item == null) return;
+            if (Readds(name))
+            {
+                Current.Succeeded = true;
+                Grade.Set(item, Current.From + 1);
+            }
+            else if (Upgrading != null && name == UpgradingPrefab) Grade.Set(item, Grade.Of(Upgrading));
+        }
+
+        internal static void End(Player player)
+        {
+            var attempt = Current;
+            // Cleared first, so the result message isn't swallowed as the game's own.
+            Current = null;
+            Upgrading = null;
+            UpgradingPrefab = null;
+            if (attempt == null) return;
+            attempt.Idol.m_upgradeChance = attempt.IdolChance;
+            attempt.Idol.m_upgradeBreakChance = attempt.IdolBreak;
+            if (!attempt.Rolled) return;
+            int grade = attempt.Succeeded ? attempt.From + 1 : attempt.Fallback;
+            if (!attempt.Succeeded)
+            {
+                // The failed item is still the original.
+                attempt.Original.m_quality = attempt.Quality;
+                Grade.Set(attempt.Original, grade);
+            }
+            string name = attempt.Original.m_shared.m_name;
+            player.Message(MessageHud.MessageType.Center, attempt.Succeeded ? $"Refined: +{grade} {name}" : $"Refinement failed: +{grade} {name}");
+            if (Plugin.DebugLog.Value)
+                Plugin.Log.LogInfo($"{attempt.Prefab}: +{attempt.From} to +{grade}, " +
+                    (attempt.Faces > 0 ? $"roll {attempt.Face} of {attempt.Faces}" : "the game's roll") +
+                    $", chance {attempt.Chance}%, {(attempt.Succeeded ? "success" : "failure")}");
+        }
+
+        // The panel keeps its selection in private fields.
+        internal static void Selected(InventoryGui gui, out Recipe recipe, out ItemDrop.ItemData item)
+        {
+            var fields = Traverse.Create(gui);
+            recipe = fields.Field<Recipe>("m_selectedRecipe").Value;
+            item = fields.Field<ItemDrop.ItemData>("m_selectedItem").Value;
+        }
+
+        internal static string Describe(Recipe recipe, ItemDrop.ItemData item)
+        {
+            if (IdolOf(recipe) == null) return null;
+            if (AtLimit(item)) return "Maximum grade reached: +" + Limit;
+            int from = GradeOf(item);
+            StageAfter(from, out int stage, out int chance, out int fallback);
+            return $"Stage {stage}: +{from + 1} at {chance}%, a failure leaves +{fallback}";
+        }
+    }
+
     [HarmonyPatch(typeof(InventoryGui), "DoCrafting")]
     static class DoCraftingPatch
     {
