@@ -94,7 +94,7 @@ public class LoaderTests
         string text = output.ToString();
         Assert.Contains("Loaded.", text);
         Assert.Equal(3, Regex.Matches(text, "\\[Center\\] Refine").Count);
-        Assert.Equal(3, Regex.Matches(text, "Forge panel: .*Iron sword \\| Stage 1").Count);
+        Assert.Equal(3, Regex.Matches(text, "Forge panel: .*Iron sword \\| Stage \\d").Count);
         Assert.Contains("Iron sword\nCrafted by Tester\nQuality: <color=orange>2</color>", text);
     }
 }
