@@ -116,7 +116,6 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             var definition = new ConfigDefinition(section, key);
-            if (_entries.TryGetValue(definition, out var bound)) return (ConfigEntry<T>)bound;
             var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
             _entries[definition] = entry;
             // The file's value wins over the default.

@@ -10,15 +10,9 @@ namespace UnityEngine
     {
         public string name;
 
-        // Destroying a component calls its OnDestroy, as the engine does; a game object's
-        // components all go.
+        // Destroying a component calls its OnDestroy, as the engine does.
         public static void Destroy(Object obj)
         {
-            if (obj is GameObject gameObject)
-            {
-                foreach (var component in gameObject.m_components.ToArray()) Destroy(component);
-                return;
-            }
             var destroyed = (Component)obj;
             destroyed.gameObject.m_components.Remove(destroyed);
             Message(destroyed, "OnDestroy");

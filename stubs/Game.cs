@@ -107,7 +107,7 @@ public class ItemDrop : MonoBehaviour
             public float m_upgradeChance, m_upgradeBreakChance;
         }
 
-        public enum ItemType { Material, OneHandedWeapon, Shield, Helmet, Chest, Legs, Shoulder, Idol }
+        public enum ItemType { OneHandedWeapon, Shield, Helmet, Chest, Legs, Shoulder, Idol }
     }
 }
 
@@ -146,7 +146,7 @@ public class Inventory
 
 public class MessageHud
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
 
     public static MessageHud instance = new MessageHud();
     public List<string> m_messages = new List<string>();
