@@ -65,8 +65,9 @@ public class LoaderTests
         string temporary = Host.ConfigFile + ".tmp";
         File.WriteAllText(temporary, edited);
         File.Move(temporary, Host.ConfigFile);
-        Assert.True(SpinWait.SpinUntil(() => Plugin.Stages.Value == 5, 5000));
-        Assert.Contains("Configuration reloaded.", Host.LogText);
+        // The log line comes after the values are set, so waiting for it sees both.
+        Assert.True(SpinWait.SpinUntil(() => Host.LogText.Contains("Configuration reloaded."), 5000));
+        Assert.Equal(5, Plugin.Stages.Value);
     }
 
     [Fact]
