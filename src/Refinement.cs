@@ -63,7 +63,7 @@ namespace BlessedIdols
 		{
 			float grades = Plugin.GradesPerBiome.Value;
 			// Grade 9 at 6 per biome shows as 1.5.
-			return grades > 0 ? (float)grade / grades : 0;
+			return grades > 0 ? grade / grades : 0;
 		}
 
 		internal static void ApplyDamage(ItemDrop.ItemData.SharedData item, int grade, ref HitData.DamageTypes damage)
@@ -84,7 +84,7 @@ namespace BlessedIdols
 				case Unit.Percent:
 					// Grade 9 at 2 per grade multiplies every type by 1.18. The factor never goes
 					// below zero.
-					damage.Modify(Math.Max(0f, 1f + (float)grade * bonus.Value / 100f));
+					damage.Modify(Math.Max(0f, 1f + grade * bonus.Value / 100f));
 					break;
 				// The total moves by the bonus points, each type by its share of that total.
 				default:
@@ -109,7 +109,7 @@ namespace BlessedIdols
 			// Biomes ignores the grade here, because the caller has already turned it into
 			// biomeGain.
 			float result = bonus.Unit == Unit.Biomes ? stat + biomeGain
-				: bonus.Unit == Unit.Percent ? stat * (1f + (float)grade * bonus.Value / 100f)
+				: bonus.Unit == Unit.Percent ? stat * (1f + grade * bonus.Value / 100f)
 				: stat + grade * bonus.Value;
 			return Math.Max(0f, result);
 		}
