@@ -76,9 +76,9 @@ namespace BlessedIdols
 					float levels = BiomeLevels(item, grade);
 					// With no levels to add, the damage is left exactly as the game computed it.
 					if (levels <= 0) break;
-					var biome = item.m_damagesPerLevel;
-					biome.Modify(levels);
-					damage.Add(biome);
+					var gain = item.m_damagesPerLevel;
+					gain.Modify(levels);
+					damage.Add(gain);
 					break;
 				// The same multiplier on every type, so its ratios are untouched.
 				case Unit.Percent:
@@ -144,19 +144,19 @@ namespace BlessedIdols
         {
             string kind;
             Bonus bonus;
-            float biome;
+            float perLevel;
             // Shields are checked before the damage branch, so a shield describes block power,
             // never damage.
-            if (IsArmor(item)) { kind = "armour"; bonus = Armor; biome = item.m_armorPerLevel; }
-            else if (IsShield(item)) { kind = "block power"; bonus = Block; biome = item.m_blockPowerPerLevel; }
-            else { kind = "damage"; bonus = Damage; biome = item.m_damagesPerLevel.GetTotalDamage(); }
+            if (IsArmor(item)) { kind = "armour"; bonus = Armor; perLevel = item.m_armorPerLevel; }
+            else if (IsShield(item)) { kind = "block power"; bonus = Block; perLevel = item.m_blockPowerPerLevel; }
+            else { kind = "damage"; bonus = Damage; perLevel = item.m_damagesPerLevel.GetTotalDamage(); }
             if (bonus.Unit == Unit.Biomes)
             {
-                float biomes = Biomes(grade), gainOf = biome * BiomeLevels(item, grade);
+                float biomes = Biomes(grade), biomeGain = perLevel * BiomeLevels(item, grade);
                 // With nothing gained, as at max quality 1 or 0 grades per biome, only the grade
                 // is shown.
-                return gainOf > 0
-                    ? $"+{grade} ({Number(biomes)} biome{(biomes == 1 ? "" : "s")}, +{Number(gainOf)} {kind})"
+                return biomeGain > 0
+                    ? $"+{grade} ({Number(biomes)} biome{(biomes == 1 ? "" : "s")}, +{Number(biomeGain)} {kind})"
                     : $"+{grade}";
             }
             // Grade 9 at 2 percent reads "+9 (+18% damage)".
