@@ -117,7 +117,7 @@ namespace BlessedIdols
 				"normal upgrades add from quality 1 to its maximum (in Valheim an item at its maximum is about as " +
 				"strong as the next biome's item at quality 1): +18 slash for a Black Metal sword, +6 armour for a Padded Cuirass, +12 block power for a Black Metal Shield. Each grade " +
 				"adds an equal share of it, to every damage type as quality would. 6: +6 is one biome, +9 one and a half.",
-				new AcceptableValueRange<float>(0f, 100f), Display(Bonuses, "Grades per biome", MaxStages)));
+				new AcceptableValueRange<float>(0f, 100f), Display(Bonuses, "Grades per biome", 10)));
 			DamageUnit = Config.Bind(Bonuses, "DamageBonus", Grade.Unit.Biomes, new ConfigDescription(
 				"How grades add to a weapon's or tool's damage. Biomes: by Grades per biome. Percent: Damage per grade " +
 				"percent of its damage at its quality, every damage type alike. Flat: Damage per grade points " +
